@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace NoNameDropApp
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,6 @@
+using System.Windows;
+
+namespace NoNameConf
+{
+    public partial class App : Application { }
+}
