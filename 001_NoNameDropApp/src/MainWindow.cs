@@ -142,13 +142,15 @@ namespace NoNameDropApp
             foreach (var a in args) info.ArgumentList.Add(a);
             using var p = new Process { StartInfo = info };
             p.Start();
-            // Stdout is read to the end before stderr, so output is read one stream at a time; if
-            // adb wrote enough to stderr to fill its pipe first, both sides could wait on each
-            // other.
-            string o = await p.StandardOutput.ReadToEndAsync();
-            string e = await p.StandardError.ReadToEndAsync();
+            // Both streams are read at once, so a full stderr pipe cannot stall adb while stdout is
+            // still being read.
+            Task<string> o = p.StandardOutput.ReadToEndAsync(), e = p.StandardError.ReadToEndAsync();
+            string res = (await o + await e).Trim();
             await p.WaitForExitAsync();
-            return (o + e).Trim();
+            // A failed push or pull (no phone, a missing path) exits non-zero; adb's reply then
+            // goes to the caller's catch instead of a success message.
+            if (p.ExitCode != 0) throw new Exception(res);
+            return res;
         }
 
         void Log(string text)
