@@ -144,8 +144,9 @@ namespace NoNameDropApp
             p.Start();
             // Both streams are read at once, so a full stderr pipe cannot stall adb while stdout is
             // still being read.
-            Task<string> o = p.StandardOutput.ReadToEndAsync(), e = p.StandardError.ReadToEndAsync();
-            string res = (await o + await e).Trim();
+            Task<string> output = p.StandardOutput.ReadToEndAsync();
+            Task<string> errors = p.StandardError.ReadToEndAsync();
+            string res = (await output + await errors).Trim();
             await p.WaitForExitAsync();
             // A failed push or pull (no phone, a missing path) exits non-zero; adb's reply then
             // goes to the caller's catch instead of a success message.
